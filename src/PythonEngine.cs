@@ -128,7 +128,14 @@ namespace PythonEngine
                 {
                     foreach (var test in testsList)
                     {
-                        RunTest(test);
+                        try
+                        {
+                            RunTest(test);
+                        }
+                        catch (PythonScriptException pyex)
+                        {
+                            MessageBox.Show(pyex.PythonMessage);
+                        }
 
                         // Stop is checked only after a script returns, so the running script
                         // always completes. Both flags are cleared so the next batch starts with
